@@ -1,0 +1,35 @@
+using System.Windows;
+
+namespace MUC.Common {
+
+    public class ScreenUIValidation {
+        /// <summary>
+        /// Check if the GUI position is out of screen
+        /// </summary>
+        /// <param name="loc">GUI location</param>
+        /// <param name="size">GUI size</param>
+        /// <returns>True is location is on screen</returns>
+        public static bool IsWindowValidLocation(Point loc, Size size) {
+            if (loc.X < 0 || loc.Y < 0) {
+                return false;
+            } else if (loc.X + size.Width > SystemParameters.VirtualScreenWidth) {
+                return false;
+            } else if (loc.Y + size.Height > SystemParameters.VirtualScreenHeight) {
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Check if the GUI size fits on the screen
+        /// </summary>
+        /// <param name="size">The GUI size</param>
+        /// <returns>True if size fits on screen</returns>
+        public static bool IsWindowValidSize(Size size) {
+            if (size.Height > SystemParameters.VirtualScreenHeight || size.Width > SystemParameters.VirtualScreenWidth) {
+                return false;
+            }
+            return true;
+        }
+    }
+}
