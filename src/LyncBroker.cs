@@ -8,7 +8,7 @@ using Microsoft.Lync.Model;
 using Microsoft.Lync.Model.Conversation;
 using Microsoft.Lync.Model.Conversation.AudioVideo;
 using Microsoft.Lync.Model.Extensibility;
-using MUC.Common.FileLogging;
+using static MUC.Common.FileLogging;
 using Microsoft.Win32;
 
 namespace MSLync

@@ -7,11 +7,11 @@ using Microsoft.Win32;
 using Microsoft.Win32.GlobalHotKeyHook;
 using Microsoft.Win32.SendInput;
 using MUC.Common;
-using MUC.Common.FileLogging;
+using static MUC.Common.FileLogging;
 using MUC.Implementation;
 using MUC.Properties;
 using MUC.View;
-using Belverex.MUCConsumer;
+using static Belverex.MUCConsumer;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 
@@ -233,7 +233,7 @@ namespace MUC
             }
 
             ToTrace(System.Diagnostics.TraceLevel.Warning, "Service_SessionStateChanged - " + e);
-            if (e.SessionState == MUCSessionState.WaitForAuthentication)
+            if (e.SessionState == MUCSessionState.AuthenticationInformation)
             {
                 ToTrace(System.Diagnostics.TraceLevel.Warning, "Service_SessionStateChanged - Begin Authentication, login:" + Settings.Default.LoginName);
                 ConnectionEndpoint.Service.BeginAuthentication(MUCSessionContext.Normal, AssemblySettings.Title, Settings.Default.LoginName, Settings.Default.LoginWord, 45);

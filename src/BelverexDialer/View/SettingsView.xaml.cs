@@ -6,7 +6,7 @@ using MUC.Common;
 using MUC.Implementation;
 using MUC.Properties;
 using MUC.ViewModel;
-using Belverex.MUCConsumer;
+using static Belverex.MUCConsumer;
 using MessageBox = System.Windows.MessageBox;
 using Settings = MUC.Properties.Settings;
 using UserControl = System.Windows.Controls.UserControl;

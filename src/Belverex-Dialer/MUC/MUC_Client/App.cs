@@ -7,7 +7,7 @@ using System.Text;
 using System.Windows;
 
 using MUC.Properties;
-using MUC.Common.FileLogging;
+using static MUC.Common.FileLogging;
 using Microsoft.Shell;
 
 namespace MUC

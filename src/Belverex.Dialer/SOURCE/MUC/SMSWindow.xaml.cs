@@ -4,7 +4,8 @@ using System.Text;
 using System.Windows;
 using System.Windows.Threading;
 using MUC.Common;
-using MUC.Common.FileLogging;
+using NumberConverting = MUC.Common.NumberConverting;
+using static MUC.Common.FileLogging;
 using MUC.Implementation;
 using MUC.ViewModel;
 

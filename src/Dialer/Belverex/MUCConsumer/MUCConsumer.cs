@@ -10,7 +10,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Linq;
-using MUC.Common.FileLogging;
+using static MUC.Common.FileLogging;
 
 namespace Belverex
 {

@@ -8,7 +8,7 @@ using MUC.Common.NumberConverting;
 using MUC.Implementation;
 using MUC.Properties;
 using MUC.ViewModel;
-using Belverex.MUCConsumer;
+using static Belverex.MUCConsumer;
 
 namespace MUC.View
 {

@@ -3,7 +3,8 @@ using System.Diagnostics;
 using System.Windows;
 using Belverex;
 using MUC.Common;
-using MUC.Common.FileLogging;
+using NumberConverting = MUC.Common.NumberConverting;
+using static MUC.Common.FileLogging;
 using MUC.Framework;
 using MUC.Implementation;
 

@@ -4,7 +4,8 @@ using System.Security.Cryptography;
 using System.Windows;
 using Belverex;
 using MUC.Common;
-using MUC.Common.FileLogging;
+using NumberConverting = MUC.Common.NumberConverting;
+using static MUC.Common.FileLogging;
 using MUC.Framework;
 
 namespace MUC.ViewModel
@@ -234,7 +235,7 @@ namespace MUC.ViewModel
         {
             ToTrace(TraceLevel.Warning, "UserLoginSessionStateChanged -" + e.SessionState);
 
-            if( e.SessionState == MUCConsumer.MUCSessionState.Initiated )
+            if( e.SessionState == MUCConsumer.MUCSessionState.AuthenticationInformation )
             {
                 MobileNumber = NumberConverting.Converting.NormalizationRulesOut(MobileNumber);
                 ToTrace(TraceLevel.Warning, "UserLoginSessionStateChanged - BeginAuthentication - LoginName:" + MobileNumber);
@@ -299,7 +300,7 @@ namespace MUC.ViewModel
 
         private void SendSMSCode(object obj)
         {
-            if( _userLogin.ConnectionState != MUCConsumer.MUCConnectionState.Stopped )
+            if( _userLogin.ConnectionState != MUCConsumer.MUCConnectionState.Closed )
                 return;
 
             LoginSaved = false;

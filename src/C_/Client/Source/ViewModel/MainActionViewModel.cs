@@ -4,10 +4,10 @@ using System.Collections.ObjectModel;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
-using Belverex.MUCConsumer;
+using static Belverex.MUCConsumer;
 using MUC.Framework;
 using MUC.Implementation;
-using MUC.Common.FileLogging;
+using static MUC.Common.FileLogging;
 
 namespace MUC.ViewModel
 {

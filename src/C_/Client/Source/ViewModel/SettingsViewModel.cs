@@ -2,12 +2,12 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Windows;
-using MUC.Common.FileLogging;
+using static MUC.Common.FileLogging;
 using MUC.Common.NumberConverting;
 using MUC.Framework;
 using MUC.Implementation;
 using MUC.Properties;
-using Belverex.MUCConsumer;
+using static Belverex.MUCConsumer;
 using System.Threading.Tasks;
 
 namespace MUC.ViewModel
