@@ -303,9 +303,9 @@ namespace Belverex
 				state._clientStream = state._clientSocket.GetStream();
 				state._netStreamBuffer = new byte[BufferSize];
 				state._netStreamBufferReceiver = new StringBuilder(BufferSize);
-				state._clientStream.BeginRead(state._netStreamBuffer, 0, BufferSize, new AsyncCallback(ReadStreamCallBack), state);
 				SetGetConnectionState = MUCConnectionState.Open;
 				OnConnectionStateChanged(new MUCConnectionStateChangedEvent(state, SetGetConnectionState));
+				state._clientStream.BeginRead(state._netStreamBuffer, 0, BufferSize, new AsyncCallback(ReadStreamCallBack), state);
 				ToTrace(System.Diagnostics.TraceLevel.Info, "Connected to " + state._serviceIp + ":" + state._serviceTcp);
 				StartWatchdogTimer();
 			}
