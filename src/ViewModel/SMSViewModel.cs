@@ -230,7 +230,7 @@ namespace MUC.ViewModel
                         + ", Exception:" + exp.Message);
                 }
             }
-            SendingDone    = true;
+            SendingDone    = failed.Count == 0;
             SendingSMS     = false;
             if (failed.Count > 0)
             {

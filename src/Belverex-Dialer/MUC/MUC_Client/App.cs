@@ -29,6 +29,7 @@ namespace MUC
 
         private void App_Startup(object sender, StartupEventArgs e)
         {
+            new Common.AssemblySettings();
             if(SingleInstance<App>.InitializeAsFirstInstance("MUCClient"))
             {
                 Exit += new ExitEventHandler(App_Exit);

@@ -128,7 +128,7 @@ namespace MUC.ViewModel
             set
             {
                 _mobileCliOverrideNumberOption = value;
-                OnPropertyChanged("MobileCLIOverrideNumberOption");
+                OnPropertyChanged("MobileCliOverrideNumberOption");
             }
         }
 
@@ -138,7 +138,7 @@ namespace MUC.ViewModel
             set
             {
                 _mobileCliOverrideNumber = value;
-                OnPropertyChanged("MobileCLIOverrideNumber");
+                OnPropertyChanged("MobileCliOverrideNumber");
             }
         }
 
@@ -148,7 +148,7 @@ namespace MUC.ViewModel
             set
             {
                 _mobileCliOverrideOption = value;
-                OnPropertyChanged("MobileCLIOverrideOption");
+                OnPropertyChanged("MobileCliOverrideOption");
             }
         }
 
@@ -158,7 +158,7 @@ namespace MUC.ViewModel
             set
             {
                 _boundCliOverrideNumberOption = value;
-                OnPropertyChanged("BoundCLIOverrideNumberOption");
+                OnPropertyChanged("BoundCliOverrideNumberOption");
             }
         }
 
@@ -168,7 +168,7 @@ namespace MUC.ViewModel
             set
             {
                 _boundCliOverrideNumber = value;
-                OnPropertyChanged("BoundCLIOverrideNumber");
+                OnPropertyChanged("BoundCliOverrideNumber");
             }
         }
 
@@ -178,7 +178,7 @@ namespace MUC.ViewModel
             set
             {
                 _boundCliOverrideOption = value;
-                OnPropertyChanged("BoundCLIOverrideOption");
+                OnPropertyChanged("BoundCliOverrideOption");
             }
         }
 
