@@ -51,16 +51,23 @@ namespace Microsoft.Shell
 
         private static void SignalFirstInstance(string[] args)
         {
-            using (var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out))
+            try
             {
-                client.Connect(5000);
-                using (var writer = new StreamWriter(client))
+                using (var client = new NamedPipeClientStream(".", _pipeName, PipeDirection.Out))
                 {
-                    foreach (var arg in args)
+                    client.Connect(5000);
+                    using (var writer = new StreamWriter(client))
                     {
-                        writer.WriteLine(arg);
+                        foreach (var arg in args)
+                        {
+                            writer.WriteLine(arg);
+                        }
                     }
                 }
+            }
+            catch (Exception e) when (e is TimeoutException || e is IOException)
+            {
+                // The first instance is not listening (it is stopping): the command line is dropped.
             }
         }
 
