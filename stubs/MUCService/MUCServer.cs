@@ -637,8 +637,8 @@ namespace MUCService
                 UcProduct = (string)user.Attribute("ucProduct");
                 BoundNumber = (string)user.Attribute("boundNumber");
                 ProfileId = profileId;
-                MobileCli = new XElement("Mobile", new XAttribute("option", 1), new XAttribute("value", Uid));
-                BoundCli = BoundNumber == null ? null : new XElement("Bound", new XAttribute("option", 1), new XAttribute("value", BoundNumber));
+                _mobileCli = new XElement("Mobile", new XAttribute("option", 1), new XAttribute("value", Uid));
+                _boundCli = BoundNumber == null ? null : new XElement("Bound", new XAttribute("option", 1), new XAttribute("value", BoundNumber));
             }
 
             public readonly string Uid;
@@ -649,18 +649,18 @@ namespace MUCService
             public DateTime ProfileChanged = DateTime.Now;
             public string MobileState = "Idle";
             public DateTime MobileStateChanged = DateTime.Now;
-            private XElement MobileCli;
-            private XElement BoundCli;
+            private XElement _mobileCli;
+            private XElement _boundCli;
 
             public void SetCliOverride(XElement mobile, XElement bound)
             {
                 if (mobile != null)
                 {
-                    MobileCli = new XElement("Mobile", mobile.Attribute("option"), new XAttribute("value", (string)mobile.Attribute("value") ?? string.Empty));
+                    _mobileCli = new XElement("Mobile", mobile.Attribute("option"), new XAttribute("value", (string)mobile.Attribute("value") ?? string.Empty));
                 }
                 if (bound != null)
                 {
-                    BoundCli = new XElement("Bound", bound.Attribute("option"), new XAttribute("value", (string)bound.Attribute("value") ?? string.Empty));
+                    _boundCli = new XElement("Bound", bound.Attribute("option"), new XAttribute("value", (string)bound.Attribute("value") ?? string.Empty));
                 }
             }
 
@@ -669,10 +669,10 @@ namespace MUCService
             /// </summary>
             public XElement[] CliOverride()
             {
-                var cli = new List<XElement> { new XElement(MobileCli.Name, MobileCli.Attributes(), new XAttribute("number", Uid)) };
-                if (BoundCli != null)
+                var cli = new List<XElement> { new XElement(_mobileCli.Name, _mobileCli.Attributes(), new XAttribute("number", Uid)) };
+                if (_boundCli != null)
                 {
-                    cli.Add(new XElement(BoundCli.Name, BoundCli.Attributes(), new XAttribute("number", BoundNumber)));
+                    cli.Add(new XElement(_boundCli.Name, _boundCli.Attributes(), new XAttribute("number", BoundNumber)));
                 }
                 return cli.ToArray();
             }
