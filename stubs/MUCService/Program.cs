@@ -15,7 +15,8 @@ namespace MUCService
         {
             var port = 5310;
             var data = Path.Combine(AppContext.BaseDirectory, "mucservice.xml");
-            for (var i = 0; i + 1 < args.Length; i += 2)
+            var usage = args.Length % 2 != 0 || args.Length > 4;
+            for (var i = 0; !usage && i < args.Length; i += 2)
             {
                 if (args[i] == "--port" && int.TryParse(args[i + 1], out var p))
                 {
@@ -27,10 +28,10 @@ namespace MUCService
                 }
                 else
                 {
-                    break;
+                    usage = true;
                 }
             }
-            if (args.Length % 2 != 0 || args.Length > 4)
+            if (usage)
             {
                 Console.Error.WriteLine("usage: MUCService [--port N] [--data FILE]");
                 return 2;
