@@ -553,6 +553,10 @@ namespace MUC.ViewModel
                         }
                     }
                 }
+                else
+                {
+                    OnSaveSettingsSucceeded(String.Empty);
+                }
             }
             catch (Exception ex)
             {
