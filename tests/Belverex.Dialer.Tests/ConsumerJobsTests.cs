@@ -2,6 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using MUC.Common.NumberConverting;
@@ -19,6 +22,30 @@ namespace Belverex.Dialer.Tests
         private static void WaitUntil(Func<bool> condition)
         {
             Assert.True(SpinWait.SpinUntil(condition, WaitTime), "timed out");
+        }
+
+        /// <summary>
+        /// A consumer on a bare TCP peer that passes its session with one AuthenticationResponse, sent in two
+        /// reads cut one byte into the help URL's last character; the peer's socket is handed back.
+        /// </summary>
+        private static MUCConsumer ConnectToBarePeer(string helpUrl, out TcpClient peer)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var consumer = new MUCConsumer();
+            consumer.Start("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, false, 30);
+            peer = listener.AcceptTcpClient();
+            listener.Stop();
+            WaitUntil(() => consumer.ConnectionState == MUCConnectionState.Open);
+            var head = "<MUCMessage version=\"1\" context=\"session\" invokeId=\"1\"><AuthenticationResponse><Context>Normal</Context>"
+                + "<Result>AuthenticationPassed</Result><HelpUrl>" + helpUrl.Substring(0, helpUrl.Length - 1);
+            var response = Encoding.UTF8.GetBytes(head + helpUrl.Substring(helpUrl.Length - 1) + "</HelpUrl></AuthenticationResponse></MUCMessage>");
+            var cut = Encoding.UTF8.GetByteCount(head) + 1;
+            peer.GetStream().Write(response, 0, cut);
+            Thread.Sleep(200);
+            peer.GetStream().Write(response, cut, response.Length - cut);
+            WaitUntil(() => consumer.SessionState == MUCSessionState.AuthenticationPassed);
+            return consumer;
         }
 
         [Fact]
@@ -53,6 +80,12 @@ namespace Belverex.Dialer.Tests
             Assert.Equal(("Ctrl+Q", "Ctrl+W"), (consumer.Click2DialHotKey, consumer.Click2SMSHotKey));
             Assert.Equal(("12345678", "33445566"), (consumer.MobileNumber, consumer.BoundNumber));
             consumer.Stop();
+
+            // A character whose UTF-8 bytes come in two reads is still one character.
+            var bare = ConnectToBarePeer("http://localhost/hjælp/æøå", out var peer);
+            Assert.Equal("http://localhost/hjælp/æøå", bare.HelpUrl);
+            bare.Stop();
+            peer.Close();
         }
 
         [Fact]
@@ -175,6 +208,14 @@ namespace Belverex.Dialer.Tests
             Assert.Throws<InvalidOperationException>(() => normal.SendSMS("87654321", "Hello"));
             Assert.Throws<InvalidOperationException>(() => normal.BeginAuthentication(MUCSessionContext.Normal, null, "12345678", "12345678"));
             foreach (var consumer in new[] { waiting, failed, normal }) consumer.Stop();
+
+            // A request that waits when the connection breaks fails, as a timed out one does.
+            var bare = ConnectToBarePeer("http://localhost/help", out var peer);
+            var call = bare.BeginMakeCall("87654321", null, null);
+            peer.GetStream().ReadByte();
+            peer.Close();
+            Assert.False(bare.EndMakeCall(call));
+            bare.Stop();
         }
 
         [Fact]

@@ -41,6 +41,7 @@ namespace Belverex
 		private NetworkStream _clientStream = null;
 		private byte[] _netStreamBuffer = null;
 		private StringBuilder _netStreamBufferReceiver = null;
+		private Decoder _netStreamDecoder = null;
 		private Timer _watchdogTimer = null;
 		private string _mucServiceName;
 		private string _mucServiceVersion;
@@ -54,8 +55,7 @@ namespace Belverex
 
 		public void Start(string serviceIp, int serviceTcp = 5310, bool autoReconnect = true, int retryConnectionInSec = 30)
 		{
-			Interlocked.Increment(ref _referenceCount);
-			if (_referenceCount == 1)
+			if (Interlocked.Increment(ref _referenceCount) == 1)
 			{
 				_serviceIp = serviceIp;
 				_serviceTcp = serviceTcp;
@@ -71,8 +71,7 @@ namespace Belverex
 		{
 			if (_referenceCount > 0)
 			{
-				Interlocked.Decrement(ref _referenceCount);
-				if (_referenceCount == 0)
+				if (Interlocked.Decrement(ref _referenceCount) == 0)
 				{
 					ToTrace(System.Diagnostics.TraceLevel.Info, "Shutdown MUCConsumer");
 					Close();
@@ -303,6 +302,7 @@ namespace Belverex
 				state._clientStream = state._clientSocket.GetStream();
 				state._netStreamBuffer = new byte[BufferSize];
 				state._netStreamBufferReceiver = new StringBuilder(BufferSize);
+				state._netStreamDecoder = Encoding.UTF8.GetDecoder();
 				SetGetConnectionState = MUCConnectionState.Open;
 				OnConnectionStateChanged(new MUCConnectionStateChangedEvent(state, SetGetConnectionState));
 				state._clientStream.BeginRead(state._netStreamBuffer, 0, BufferSize, new AsyncCallback(ReadStreamCallBack), state);
@@ -380,7 +380,8 @@ namespace Belverex
 				int bytesRead = state._clientStream.EndRead(ar);
 				if (bytesRead > 0)
 				{
-					state._netStreamBufferReceiver.Append(Encoding.UTF8.GetString(state._netStreamBuffer, 0, bytesRead));
+					char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesRead)];
+					state._netStreamBufferReceiver.Append(chars, 0, state._netStreamDecoder.GetChars(state._netStreamBuffer, 0, bytesRead, chars, 0));
 					FindAllMessages(state, state._netStreamBufferReceiver);
 					state._clientStream.BeginRead(state._netStreamBuffer, 0, BufferSize, new AsyncCallback(ReadStreamCallBack), state);
 				}
@@ -467,8 +468,9 @@ namespace Belverex
 		private static int _makeInvokeId = 0;
 		public static int MakeInvokeId()
 		{
-			Interlocked.Increment(ref _makeInvokeId);
-			return Interlocked.CompareExchange(ref _makeInvokeId, 0, Int32.MaxValue);
+			int invokeId = Interlocked.Increment(ref _makeInvokeId);
+			Interlocked.CompareExchange(ref _makeInvokeId, 0, Int32.MaxValue);
+			return invokeId;
 		}
 		private XElement MakeBaseMUCXml(DataContext context, int invokeId)
 		{
@@ -606,8 +608,8 @@ namespace Belverex
 			int invokeId = (int)xmlRoot.Attribute("invokeId");
 			XElement xml = MakeBaseMUCXml(DataContext.session, invokeId);
 			xml.Add(new XElement("SessionTerminateResponse",
-				new XElement("Reconnect", xmlSession.Element("Reconnect")),
-				new XElement("Reason", xmlSession.Element("Reason"))));
+				new XElement("Reconnect", (string)xmlSession.Element("Reconnect")),
+				new XElement("Reason", (string)xmlSession.Element("Reason"))));
 			WriteStream(this, xml.ToString(SaveOptions.DisableFormatting));
 			_retryConnectionInSec = (int)xmlSession.Element("Reconnect");
 			if (_retryConnectionInSec == -1)
@@ -685,11 +687,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return (bool)xmlResult.Element("Result");
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return false;
 		}
 		public IAsyncResult XBeginAdminContinuousUpdate(ContinuousUpdateRequestFlags flags, AsyncCallback callBack, object state)
@@ -725,11 +728,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return (bool)xmlResult.Element("Result");
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return false;
 		}
 		public IAsyncResult XBeginAdminSnapshotContinuousUpdate(ContinuousUpdateRequestFlags flags, AsyncCallback callBack, object state)
@@ -969,11 +973,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return new System.Tuple<bool, string>((bool)xmlResult.Element("Result"), (string)xmlResult.Element("ResultText"));
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return new System.Tuple<bool, string>(false, "User Mobile State changed timed out");
 		}
 		public IAsyncResult XBeginAdminTestConfigurationUserMobileState(string number, MPGWUserStatus.UserInformation.MemberState memberState, AsyncCallback callBack, object state)
@@ -1012,11 +1017,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(45)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(45)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return new System.Tuple<bool, string>((bool)xmlResult.Element("Result"), (string)xmlResult.Element("ResultText"));
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return new System.Tuple<bool, string>(false, "ActiveDirectoryLookup timed out");
 		}
 		public IAsyncResult XBeginAdminTestConfigurationActiveDirectoryLookup(string value, string[] ou, AsyncCallback callBack, object state)
@@ -1050,11 +1056,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return new System.Tuple<bool, string>((bool)xmlResult.Element("Result"), (string)xmlResult.Element("ResultText"));
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return new System.Tuple<bool, string>(false, "Lync Certificate Check timed out");
 		}
 		public IAsyncResult XBeginAdminTestConfigurationLyncCertificateCheck(string value, AsyncCallback callBack, object state)
@@ -1087,11 +1094,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return new System.Tuple<bool, XElement>((bool)xmlResult.Element("Result"), xmlResult);
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return new System.Tuple<bool, XElement>(false, new XElement("ConfigurationResponse", new XAttribute("direction", "get")));
 		}
 		public IAsyncResult XBeginAdminGetConfiguration(AsyncCallback callBack, object state)
@@ -1124,11 +1132,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(45)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(45)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return new System.Tuple<bool, string>((bool)xmlResult.Element("Result"), (string)xmlResult.Element("ResultText"));
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return new System.Tuple<bool, string>(false, "SetConfiguration timed out");
 		}
 		public IAsyncResult XBeginAdminSetConfiguration(XElement[] config, AsyncCallback callBack, object state)
@@ -1162,11 +1171,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromMinutes(30)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromMinutes(30)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return new System.Tuple<bool, string>((bool)xmlResult.Element("Result"), (string)xmlResult.Element("ResultText"));
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return new System.Tuple<bool, string>(false, "Log And Configuration timed out");
 		}
 		public IAsyncResult XBeginAdminLogAndConfiguration(String path, AsyncCallback callBack, object state)
@@ -1233,11 +1243,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return (bool)xmlResult.Element("Result");
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return false;
 		}
 		public bool MakeCall(string to)
@@ -1278,11 +1289,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return (bool)xmlResult.Element("Result");
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return false;
 		}
 		public IAsyncResult BeginClearCall(AsyncCallback callBack, object state)

@@ -125,7 +125,7 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				string curr = xmlResult.Elements("Profile")
@@ -134,6 +134,7 @@ namespace Belverex
 					new SortedDictionary<string, Tuple<string, string>>(xmlResult.Elements("Profile")
 					.ToDictionary(p => (string)p.Attribute("id"), p => new Tuple<string, string>((string)p.Attribute("name"), (string)p.Attribute("englishName")))), curr);
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return new Tuple<bool, SortedDictionary<string, Tuple<string, string>>, string>(false, new SortedDictionary<string, Tuple<string, string>>(), null);
 		}
 		public IAsyncResult BeginGetProfiles(AsyncCallback callBack, object state)
@@ -195,11 +196,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(30)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(30)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return (bool)xmlResult.Element("Result");
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return false;
 		}
 		public IAsyncResult BeginSetProfileId(string profileId, AsyncCallback callBack, object state)
@@ -262,11 +264,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return new Tuple<bool, XElement, XElement>((bool)xmlResult.Element("Result"), xmlResult.Element("Mobile"), xmlResult.Element("Bound"));
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return new Tuple<bool, XElement, XElement>(false, null, null);
 		}
 		public IAsyncResult BeginGetCliOverride(AsyncCallback callBack, object state)
@@ -381,11 +384,12 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(30)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(30)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				return (bool)xmlResult.Element("Result");
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return false;
 		}
 

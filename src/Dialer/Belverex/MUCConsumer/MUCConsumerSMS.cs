@@ -20,12 +20,13 @@ namespace Belverex
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
 				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
-			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)))
+			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
 				XElement xmlResult = (XElement)outstandingMUCRequest.Tag;
 				if (!(bool)xmlResult.Element("Result")) return -1;
 				return (int)xmlResult.Element("TransactionId");
 			}
+			_outstandingMUCRequests.TryRemove(invokeId, out outstandingMUCRequest);
 			return -1;
 		}
 		public int SendSMS(string to, string message)
