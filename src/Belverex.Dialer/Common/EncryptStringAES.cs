@@ -6,24 +6,30 @@ namespace MUC.Common {
     using System.Text;
 
     internal static class EncryptStringAES {
-        private static readonly byte[] EncryptStringAES_IV = new byte[] { 0xAA, 0xAA, 0x0C, 0x07, 0xAD, 0xA7, 0xD7, 0xA4, 0xEB, 0x90, 0x77, 0xD5, 0x04, 0x31, 0x11, 0x9B };
+        // The cipher text is salt, IV and AES data, each text with its own random salt and IV
+        private const int EncryptStringAES_SaltSize = 16;
+        private const int EncryptStringAES_IVSize = 16;
+        private const int EncryptStringAES_Iterations = 100000;
 
         internal static string EncryptString(string text, string key) {
             if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(key)) {
                 return null;
             }
 
-            SHA512Managed digestProvider = new SHA512Managed();
-            byte[] keyBytesHash = digestProvider.ComputeHash(Encoding.ASCII.GetBytes(key));
-            byte[] actualKey = new byte[32];
-            Array.Copy(keyBytesHash, actualKey, 32);
+            byte[] salt = new byte[EncryptStringAES_SaltSize];
+            byte[] iv = new byte[EncryptStringAES_IVSize];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) {
+                rng.GetBytes(salt);
+                rng.GetBytes(iv);
+            }
+            byte[] actualKey = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(key), salt, EncryptStringAES_Iterations, HashAlgorithmName.SHA256).GetBytes(32);
 
             AesManaged aes = new AesManaged();
             aes.KeySize = 256;
             aes.FeedbackSize = 128;
             aes.Mode = CipherMode.CBC;
             aes.Padding = PaddingMode.PKCS7;
-            aes.IV = EncryptStringAES_IV;
+            aes.IV = iv;
             aes.Key = actualKey;
 
             byte[] plainBytes = Encoding.UTF8.GetBytes(text);
@@ -31,6 +37,8 @@ namespace MUC.Common {
             using (MemoryStream memoryStream = new MemoryStream()) {
                 CryptoStream cryptoStream = null;
                 try {
+                    memoryStream.Write(salt, 0, salt.Length);
+                    memoryStream.Write(iv, 0, iv.Length);
                     cryptoStream = new CryptoStream(memoryStream, aes.CreateEncryptor(), CryptoStreamMode.Write);
                     cryptoStream.Write(plainBytes, 0, plainBytes.Length);
                     cryptoStream.FlushFinalBlock();
@@ -65,18 +73,11 @@ namespace MUC.Common {
                 return null;
             }
 
-            SHA512Managed digestProvider = new SHA512Managed();
-            byte[] keyBytesHash = digestProvider.ComputeHash(Encoding.ASCII.GetBytes(key));
-            byte[] actualKey = new byte[32];
-            Array.Copy(keyBytesHash, actualKey, 32);
-
             AesManaged aes = new AesManaged();
             aes.KeySize = 256;
             aes.FeedbackSize = 128;
             aes.Mode = CipherMode.CBC;
             aes.Padding = PaddingMode.PKCS7;
-            aes.IV = EncryptStringAES_IV;
-            aes.Key = actualKey;
 
             byte[] plainBytes = null;
             byte[] cipherBytes = null;
@@ -84,8 +85,15 @@ namespace MUC.Common {
             using (MemoryStream memoryStream = new MemoryStream()) {
                 CryptoStream cryptoStream = null;
                 try {
+                    int dataStart = EncryptStringAES_SaltSize + EncryptStringAES_IVSize;
+                    byte[] salt = new byte[EncryptStringAES_SaltSize];
+                    byte[] iv = new byte[EncryptStringAES_IVSize];
+                    Array.Copy(cipherBytes, salt, salt.Length);
+                    Array.Copy(cipherBytes, salt.Length, iv, 0, iv.Length);
+                    aes.IV = iv;
+                    aes.Key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(key), salt, EncryptStringAES_Iterations, HashAlgorithmName.SHA256).GetBytes(32);
                     cryptoStream = new CryptoStream(memoryStream, aes.CreateDecryptor(), CryptoStreamMode.Write);
-                    cryptoStream.Write(cipherBytes, 0, cipherBytes.Length);
+                    cryptoStream.Write(cipherBytes, dataStart, cipherBytes.Length - dataStart);
                     cryptoStream.FlushFinalBlock();
                     plainBytes = memoryStream.ToArray();
                 } 

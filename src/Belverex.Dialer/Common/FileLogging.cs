@@ -72,7 +72,11 @@ namespace MUC.Common {
 
         public void ProgramTraceLog(TraceLevel infoLevel, string source, string message) {
             if (!_fileLoggingQueue.IsAddingCompleted) {
-                Program_TraceLog(infoLevel, source, message);
+                try {
+                    Program_TraceLog(infoLevel, source, message);
+                } catch (InvalidOperationException) {
+                    // Stop completed the queue after the check
+                }
             }
         }
 

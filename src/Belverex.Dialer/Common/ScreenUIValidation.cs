@@ -10,11 +10,11 @@ namespace MUC.Common {
         /// <param name="size">GUI size</param>
         /// <returns>True is location is on screen</returns>
         public static bool IsWindowValidLocation(Point loc, Size size) {
-            if (loc.X < 0 || loc.Y < 0) {
+            if (loc.X < SystemParameters.VirtualScreenLeft || loc.Y < SystemParameters.VirtualScreenTop) {
                 return false;
-            } else if (loc.X + size.Width > SystemParameters.VirtualScreenWidth) {
+            } else if (loc.X + size.Width > SystemParameters.VirtualScreenLeft + SystemParameters.VirtualScreenWidth) {
                 return false;
-            } else if (loc.Y + size.Height > SystemParameters.VirtualScreenHeight) {
+            } else if (loc.Y + size.Height > SystemParameters.VirtualScreenTop + SystemParameters.VirtualScreenHeight) {
                 return false;
             }
             return true;
