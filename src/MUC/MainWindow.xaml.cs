@@ -335,6 +335,7 @@ namespace MUC
             _click2SMSHotKey.HotKeyPressed -= Click2SMSGlobalHotKeyPressed;
             _globalHotKeys.RemoveHotKey(_click2DialHotKey);
             _globalHotKeys.RemoveHotKey(_click2SMSHotKey);
+            _globalHotKeys.Dispose();
         }
 
         private void Click2SMSGlobalHotKeyPressed(object sender, HotKeyEventArgs e)

@@ -185,7 +185,8 @@ namespace MUC.ViewModel
                 ToTrace(TraceLevel.Error, "SendSMS - One or more SMS To mobile number failed validation");
                 return;
             }
-            ToTrace(TraceLevel.Error, "SendSMS - All SMS To mobile number is valid");
+            ToTrace(TraceLevel.Info, "SendSMS - All SMS To mobile number is valid");
+            SendingSMS = true;
             Task.Factory.StartNew(() => SendSMSContentTask(SMSTo, SMSContent));
         }
 

@@ -128,7 +128,7 @@ namespace MUC.View
                 var window = Window.GetWindow(this);
                 if (window != null)
                 {
-                    if (window.DialogResult.HasValue)
+                    if (System.Windows.Interop.ComponentDispatcher.IsThreadModal)
                     {
                         window.DialogResult = true;
                     }

@@ -33,7 +33,7 @@ namespace MUC
 
         #endregion
 
-        private static SMSViewModel _viewModel;
+        private SMSViewModel _viewModel;
 
         public SMSWindow()
         {
@@ -92,7 +92,7 @@ namespace MUC
                                                                                               var endpointTexts = new StringBuilder();
                                                                                               foreach( var contactEndpoint in searchEndpoints )
                                                                                                   endpointTexts.AppendFormat("{0},", contactEndpoint);
-                                                                                              _viewModel.SMSTo += endpointTexts.ToString().TrimEnd(',').Trim();
+                                                                                              _viewModel.SMSTo = (_viewModel.SMSTo + "," + endpointTexts).Trim(',', ' ');
 
                                                                                               _viewModel.SMSContent = _viewModel.SMSContent.Replace(sipUri, string.Empty);
                                                                                           })));

@@ -72,6 +72,7 @@ namespace MUC.View
 
         private void DialPadView_OnUnloaded(object sender, RoutedEventArgs e)
         {
+            HotKeyHandler.Click2DialHotKeyHook -= HotKeyHandler_Click2DialHotKeyHook;
             _viewModel.DisposeCommand.Execute(null);
         }
 
@@ -108,6 +109,7 @@ namespace MUC.View
             }
             else
             {
+                _dialInputCaretIndex = Math.Min(_dialInputCaretIndex, DialInput.Text.Length);
                 DialInput.Text = DialInput.Text.Insert(_dialInputCaretIndex, value);
                 _dialInputCaretIndex++;
             }

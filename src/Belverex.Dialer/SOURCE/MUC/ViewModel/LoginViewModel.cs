@@ -260,7 +260,7 @@ namespace MUC.ViewModel
                 using( var rng = new RNGCryptoServiceProvider() )
                     rng.GetBytes(randomBytes);
                 ValidateSMSCode = string.Empty;
-                var smsCode = (BitConverter.ToUInt32(randomBytes, 0) % 9999).ToString("0000");
+                var smsCode = (BitConverter.ToUInt32(randomBytes, 0) % 10000).ToString("0000");
                 var mobileNumberDestination = NumberConverting.Converting.NormalizationSMSNumber(MobileNumber);
                 _userLogin.BeginSendSMS(mobileNumberDestination, mobileNumberDestination, smsCode, ar =>
                 {

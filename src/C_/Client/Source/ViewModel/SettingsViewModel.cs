@@ -305,9 +305,8 @@ namespace MUC.ViewModel
             try
             {
                 Int32 mobileOptionValue;
-                Int32.TryParse(mobileOption, out mobileOptionValue);
                                                         
-                this.MobileCliOverrideOption = mobileOptionValue == 0 ? 1 : mobileOptionValue;
+                this.MobileCliOverrideOption = Int32.TryParse(mobileOption, out mobileOptionValue) ? mobileOptionValue : 1;
 
                 if (_originalMobileSettings == null)
                 {
@@ -337,9 +336,8 @@ namespace MUC.ViewModel
                 }
                                 
                 Int32 boundOptionValue;
-                Int32.TryParse(boundOption, out boundOptionValue);
 
-                this.BoundCliOverrideOption = boundOptionValue == 0 ? 1 : boundOptionValue;
+                this.BoundCliOverrideOption = Int32.TryParse(boundOption, out boundOptionValue) ? boundOptionValue : 1;
 
                 if (_originalBoundCliSettings == null)
                 {
@@ -447,6 +445,7 @@ namespace MUC.ViewModel
                             try
                             {
                                 result = ConnectionEndpoint.Service.SetMobileCliOverride(mobileOption, mobileValue);
+                                if (result) _originalMobileSettings = new Tuple<string, string, string>(mobileOption, mobileValue, _originalMobileSettings.Item3);
                             }
                             catch (Exception exMobile)
                             {
@@ -472,6 +471,7 @@ namespace MUC.ViewModel
                                 try
                                 {
                                     result = ConnectionEndpoint.Service.SetBoundCliOverride(boundOption, boundValue);
+                                    if (result) _originalBoundCliSettings = new Tuple<string, string, string>(boundOption, boundValue, _originalBoundCliSettings.Item3);
                                 }
                                 catch (Exception exBound)
                                 {
@@ -561,6 +561,7 @@ namespace MUC.ViewModel
             catch (Exception ex)
             {
                 ToTrace(TraceLevel.Error, "SaveSettings - Type:" + ex.GetType() + ", Exception:" + ex.Message);
+                OnSaveSettingsFailed(ConnectionEndpoint.Service.UcProduct, String.Empty);
             }
         }
 
