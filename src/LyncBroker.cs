@@ -575,6 +575,10 @@ namespace MSLync
         {
             get
             {
+                if (_lyncClient == null)
+                {
+                    return null;
+                }
                 return _lyncClient.ConversationManager.Conversations;
             }
         }
@@ -688,10 +692,12 @@ namespace MSLync
             catch (SearchException sex)
             {
                 ToTrace(TraceLevel.Error, "GetContactEndpointsBySearch - Type:" + sex.GetType() + ", Exception" + sex.Message);
+                if (callBack != null) callBack(new string[0]);
             }
             catch (Exception ex)
             {
                 ToTrace(TraceLevel.Error, "GetContactEndpointsBySearch - BeginSearch - Type:" + ex.GetType() + ", Exception" + ex.Message);
+                if (callBack != null) callBack(new string[0]);
             }
         }
 
@@ -756,10 +762,12 @@ namespace MSLync
             catch (SearchException sex)
             {
                 ToTrace(TraceLevel.Error, "GetContactMobileEndpointsBySearch - Type:" + sex.GetType() + ", Exception" + sex.Message);
+                if (callBack != null) callBack(new string[0]);
             }
             catch (Exception ex)
             {
                 ToTrace(TraceLevel.Error, "GetContactMobileEndpointsBySearch - BeginSearch - Type:" + ex.GetType() + ", Exception" + ex.Message);
+                if (callBack != null) callBack(new string[0]);
             }
         }
 
@@ -828,12 +836,14 @@ namespace MSLync
                 
                 if (lync == null)
                 {
+                    foreach (var process in p) process.Dispose();
                     _currentWindowStatus = 0;
                     return; //no change
                 }
 
                 
                 var hWnd = lync.MainWindowHandle;
+                foreach (var process in p) process.Dispose();
                 var wndplacement = Win32GetWindow.GetPlacement(hWnd);
                 var wndinfo = Win32GetWindow.GetWindowInfo(hWnd);
 
