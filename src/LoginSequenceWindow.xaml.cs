@@ -43,10 +43,10 @@ namespace MUC
         private void RunMainWindow()
         {
             var mainWindow = new MainWindow {WindowStartupLocation = WindowStartupLocation.Manual};
-            var settingsWindowPosition = new Point(Properties.Settings.Default.MainWindowLocationLeft, Properties.Settings.Default.MainWindowLocationTop);
+            var mainWindowPosition = new Point(Properties.Settings.Default.MainWindowLocationLeft, Properties.Settings.Default.MainWindowLocationTop);
             var windowSize = new Size(mainWindow.MinWidth, mainWindow.MinHeight);
 
-            if (ScreenUIValidation.IsWindowValidLocation(settingsWindowPosition, windowSize))
+            if (ScreenUIValidation.IsWindowValidLocation(mainWindowPosition, windowSize))
             {
                 mainWindow.Top = Properties.Settings.Default.MainWindowLocationTop;
                 mainWindow.Left = Properties.Settings.Default.MainWindowLocationLeft;

@@ -116,7 +116,7 @@ namespace MUC
             ConnectionEndpoint.Service.UcProductChanged -= Service_UCProductChanged;
             ConnectionEndpoint.Service.Stop();
             ConnectionEndpoint.Lync.Stop();
-            TastkbarIcon.Dispose();
+            TaskbarIcon.Dispose();
         }
 
         private void MainWindow_OnClosed(object sender, EventArgs e)
@@ -163,7 +163,7 @@ namespace MUC
 
             //Clean up all user settings
             _globalHotKeys.Dispose();
-            TastkbarIcon.Dispose();
+            TaskbarIcon.Dispose();
             SettingsView.ResetLoginSettings();
             MessageBox.Show(this, Properties.Resources.ProductNoneText, AssemblySettings.Title,
                     MessageBoxButton.OK, MessageBoxImage.Hand);
@@ -215,10 +215,10 @@ namespace MUC
             switch (e.ConnectionState)
             {
                 case MUCConnectionState.Broken:
-                    TastkbarIcon.ShowBalloonTip(Properties.Resources.LostConnection, Properties.Resources.LostConnectionText, BalloonIcon.Error);
+                    TaskbarIcon.ShowBalloonTip(Properties.Resources.LostConnection, Properties.Resources.LostConnectionText, BalloonIcon.Error);
                     break;
                 case MUCConnectionState.Open:
-                    TastkbarIcon.HideBalloonTip();
+                    TaskbarIcon.HideBalloonTip();
                     break;
             }
         }

@@ -29,8 +29,8 @@ namespace Microsoft.Win32 {
         }
 
         public static void HookForCloseReason(Window window) {
-            HwndSource webSource = (HwndSource)PresentationSource.FromDependencyObject(window);
-            webSource?.AddHook(WndProc);
+            HwndSource hwndSource = (HwndSource)PresentationSource.FromDependencyObject(window);
+            hwndSource?.AddHook(WndProc);
         }
     }
 }

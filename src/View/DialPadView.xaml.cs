@@ -214,10 +214,10 @@ namespace MUC.View
                         if (Converting.IsValidEmailAddress(text))
                         {
                             ToTrace(TraceLevel.Info, "ChoiceCallPath - (ONENUMBER/Lync) Get Contact Endpoints for :" + text);
-                            var contactEndpointse = ConnectionEndpoint.Lync.GetContactEndpointsByUri(text);
-                            if (contactEndpointse.Length > 0)
+                            var contactEndpoints = ConnectionEndpoint.Lync.GetContactEndpointsByUri(text);
+                            if (contactEndpoints.Length > 0)
                             {
-                                StartMobileCall(text, contactEndpointse);
+                                StartMobileCall(text, contactEndpoints);
                             }
                             else
                             {
@@ -225,10 +225,10 @@ namespace MUC.View
                                 ConnectionEndpoint.Lync.GetContactEndpointsBySearch(text, strings =>
                                 {
                                     ToTrace(TraceLevel.Info, "ChoiceCallPath - (ONENUMBER/Lync) End Search Contact Endpoints for :" + text);
-                                    contactEndpointse = strings;
+                                    contactEndpoints = strings;
                                     Application.Current.Dispatcher.BeginInvoke((Action) (() =>
                                     {
-                                        StartMobileCall(text, contactEndpointse);
+                                        StartMobileCall(text, contactEndpoints);
                                     }));
                                 });
                             }
@@ -244,10 +244,10 @@ namespace MUC.View
                         if (Converting.IsValidEmailAddress(text))
                         {
                             ToTrace(TraceLevel.Info, "ChoiceCallPath - (ONENUMBER/Lync) Get Contact Endpoints for :" + text);
-                            var contactEndpointse = ConnectionEndpoint.Lync.GetContactEndpointsByUri(text);
-                            if (contactEndpointse.Length > 0)
+                            var contactEndpoints = ConnectionEndpoint.Lync.GetContactEndpointsByUri(text);
+                            if (contactEndpoints.Length > 0)
                             {
-                                StartMobileCall(text, contactEndpointse);
+                                StartMobileCall(text, contactEndpoints);
                             }
                             else
                             {
@@ -255,10 +255,10 @@ namespace MUC.View
                                 ConnectionEndpoint.Lync.GetContactEndpointsBySearch(text, (strings) =>
                                 {
                                     ToTrace(TraceLevel.Info, "ChoiceCallPath - (ONENUMBER/Lync) End Search Contact Endpoints for :" + text);
-                                    contactEndpointse = strings;
+                                    contactEndpoints = strings;
                                     Application.Current.Dispatcher.BeginInvoke((Action) (() =>
                                     {
-                                        StartMobileCall(text, contactEndpointse);
+                                        StartMobileCall(text, contactEndpoints);
                                     }));
                                 });
                             }

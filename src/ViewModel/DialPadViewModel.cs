@@ -188,12 +188,12 @@ namespace MUC.ViewModel
         {
             try
             {
-                var endMakeCailResult = ConnectionEndpoint.Service.EndMakeCall(ar);
-                if( endMakeCailResult ) ToTrace(TraceLevel.Info, "MakeCallCallback - Done");
+                var endMakeCallResult = ConnectionEndpoint.Service.EndMakeCall(ar);
+                if( endMakeCallResult ) ToTrace(TraceLevel.Info, "MakeCallCallback - Done");
                 else ToTrace(TraceLevel.Error, "MakeCallCallback - Failed");
                 var handler = MakeCallDone;
                 if( handler != null )
-                    handler(endMakeCailResult);
+                    handler(endMakeCallResult);
             }
             catch( Exception exception )
             {
