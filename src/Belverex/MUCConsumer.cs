@@ -582,8 +582,8 @@ namespace Belverex
 
 		private void AuthenticationResponseXml(MUCConsumer state, XElement xmlSession, XElement xmlRoot)
 		{
-			MUCSessionContext sessionContext = (MUCSessionContext)Enum.Parse(typeof(MUCSessionContext), (string)xmlSession.Element("Context").Value);
-			MUCSessionState sessionState = (MUCSessionState)Enum.Parse(typeof(MUCSessionState), (string)xmlSession.Element("Result").Value);
+			MUCSessionContext sessionContext = (MUCSessionContext)Enum.Parse(typeof(MUCSessionContext), xmlSession.Element("Context").Value);
+			MUCSessionState sessionState = (MUCSessionState)Enum.Parse(typeof(MUCSessionState), xmlSession.Element("Result").Value);
 			SessionContext = sessionContext;
 			HelpUrl = (string)xmlSession.Element("HelpUrl");
 			Click2DialHotKey = (string)xmlSession.Element("Click2DialHotKey");
@@ -685,7 +685,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.administration, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
@@ -726,7 +726,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.administration, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
@@ -971,7 +971,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.administration, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
@@ -1015,7 +1015,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.administration, invokeId);
 			xmlRoot.Add(xmlRequestRoot);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(45)) && outstandingMUCRequest.Tag != null)
 			{
@@ -1054,7 +1054,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.administration, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
@@ -1092,7 +1092,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.administration, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
@@ -1130,7 +1130,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.administration, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(45)) && outstandingMUCRequest.Tag != null)
 			{
@@ -1169,7 +1169,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.administration, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromMinutes(30)) && outstandingMUCRequest.Tag != null)
 			{
@@ -1241,7 +1241,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.simplecsta, invokeId);
 			xmlRoot.Add(xmlMakeCall);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
@@ -1287,7 +1287,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.simplecsta, invokeId);
 			xmlRoot.Add(xmlClearCall);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{

@@ -123,7 +123,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.appgateway, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
@@ -194,7 +194,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.appgateway, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(30)) && outstandingMUCRequest.Tag != null)
 			{
@@ -262,7 +262,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.appgateway, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{
@@ -382,7 +382,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.appgateway, invokeId);
 			xmlRoot.Add(xmlRequest);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(30)) && outstandingMUCRequest.Tag != null)
 			{

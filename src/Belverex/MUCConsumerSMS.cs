@@ -18,7 +18,7 @@ namespace Belverex
 			XElement xmlRoot = MakeBaseMUCXml(DataContext.sms, invokeId);
 			xmlRoot.Add(xmlSendSMS);
 			OutstandingMUCRequest outstandingMUCRequest = _outstandingMUCRequests.AddOrUpdate(invokeId, new OutstandingMUCRequest(invokeId),
-				(k, v) => { return v = new OutstandingMUCRequest(invokeId); });
+				(k, v) => new OutstandingMUCRequest(invokeId));
 			WriteStream(this, xmlRoot.ToString(SaveOptions.DisableFormatting));
 			if (outstandingMUCRequest.WaitEvent.Wait(TimeSpan.FromSeconds(20)) && outstandingMUCRequest.Tag != null)
 			{

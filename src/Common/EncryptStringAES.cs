@@ -80,8 +80,7 @@ namespace MUC.Common {
             aes.Padding = PaddingMode.PKCS7;
 
             byte[] plainBytes = null;
-            byte[] cipherBytes = null;
-            cipherBytes = Convert.FromBase64String(base64CipherText);
+            byte[] cipherBytes = Convert.FromBase64String(base64CipherText);
             using (MemoryStream memoryStream = new MemoryStream()) {
                 CryptoStream cryptoStream = null;
                 try {

@@ -171,8 +171,7 @@ namespace MUC.Common {
         }
 
         private string BaseMessage() {
-            var line = $"{MakeLineCount():0000000000}\t{TimeStamp()}\t[{_processId}]\t";
-            return line;
+            return $"{MakeLineCount():0000000000}\t{TimeStamp()}\t[{_processId}]\t";
         }
     }
 }

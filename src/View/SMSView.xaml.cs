@@ -32,8 +32,7 @@ namespace MUC.View
 
         private void ViewModel_SendingCompleted()
         {
-            var w = Window.GetWindow(this);
-            w?.Close();
+            Window.GetWindow(this)?.Close();
         }
     }
 }

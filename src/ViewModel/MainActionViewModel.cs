@@ -25,7 +25,7 @@ namespace MUC.ViewModel
             if (TraceLevel == TraceLevel.Off)
                 return;
 
-            if ((int)TraceLevel >= (int)infoLevel)
+            if (TraceLevel >= infoLevel)
                 Log.ProgramTraceLog(infoLevel, this.ToString(), message);
         }
 

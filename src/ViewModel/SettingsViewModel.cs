@@ -36,7 +36,7 @@ namespace MUC.ViewModel
             if (TraceLevel == TraceLevel.Off)
                 return;
 
-            if ((int)TraceLevel >= (int)infoLevel)
+            if (TraceLevel >= infoLevel)
                 Log.ProgramTraceLog(infoLevel, this.ToString(), message);
         }
 
