@@ -11,6 +11,11 @@ namespace MUC.Common {
         private const int EncryptStringAES_IVSize = 16;
         private const int EncryptStringAES_Iterations = 100000;
 
+        // The AES key of a text: PBKDF2 over the key's UTF-8 bytes and the text's salt
+        private static byte[] DeriveKey(string key, byte[] salt) {
+            return new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(key), salt, EncryptStringAES_Iterations, HashAlgorithmName.SHA256).GetBytes(32);
+        }
+
         internal static string EncryptString(string text, string key) {
             if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(key)) {
                 return null;
@@ -22,7 +27,7 @@ namespace MUC.Common {
                 rng.GetBytes(salt);
                 rng.GetBytes(iv);
             }
-            byte[] actualKey = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(key), salt, EncryptStringAES_Iterations, HashAlgorithmName.SHA256).GetBytes(32);
+            byte[] actualKey = DeriveKey(key, salt);
 
             AesManaged aes = new AesManaged();
             aes.KeySize = 256;
@@ -90,7 +95,7 @@ namespace MUC.Common {
                     Array.Copy(cipherBytes, salt, salt.Length);
                     Array.Copy(cipherBytes, salt.Length, iv, 0, iv.Length);
                     aes.IV = iv;
-                    aes.Key = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(key), salt, EncryptStringAES_Iterations, HashAlgorithmName.SHA256).GetBytes(32);
+                    aes.Key = DeriveKey(key, salt);
                     cryptoStream = new CryptoStream(memoryStream, aes.CreateDecryptor(), CryptoStreamMode.Write);
                     cryptoStream.Write(cipherBytes, dataStart, cipherBytes.Length - dataStart);
                     cryptoStream.FlushFinalBlock();
